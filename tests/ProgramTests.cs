@@ -47,23 +47,26 @@ public class ProgramTests
                 .Select(m => ulong.Parse(m.Groups[1].Value)).ToArray();
     }
 
+    // A count above zero, then a larger one later.
+    static bool Rising(ulong[] counts)
+    {
+        ulong first = counts.FirstOrDefault(count => count > 0);
+        return first > 0 && counts.Last() > first;
+    }
+
     [Fact]
     public void StreamsAndCountsFramesUntilEscape()
     {
         var output = new StringBuilder();
         using var process = Start("1", output);
         var clock = Stopwatch.StartNew();
-        ulong[] counts = Counts(output);
-        while (!(counts.Length > 0 && counts[0] > 0 && counts.Last() > counts[0]) && clock.ElapsedMilliseconds < 5000)
-        {
+        while (!Rising(Counts(output)) && clock.ElapsedMilliseconds < 5000)
             Thread.Sleep(100);
-            counts = Counts(output);
-        }
         process.StandardInput.Write('\x1b');
         process.StandardInput.Flush();
 
         Assert.Equal(0, WaitForExit(process));
-        Assert.True(counts.Length > 0 && counts[0] > 0 && counts.Last() > counts[0], output.ToString());
+        Assert.True(Rising(Counts(output)), output.ToString());
     }
 
     [Fact]

@@ -67,7 +67,6 @@ namespace Lumenera.USB
     {
         const int Width = 320, Height = 240;
         static readonly Dictionary<IntPtr, Camera> cameras = new();
-        static int lastHandle;
 
         public static int NumCameras()
         {
@@ -82,10 +81,13 @@ namespace Lumenera.USB
             camera.Format.PixelFormat = Enum.Parse<dll.LucamPixelFormat>(
                 Environment.GetEnvironmentVariable("CAMERA_PIXEL_FORMAT") ?? "Mono8");
             camera.BigEndian = Environment.GetEnvironmentVariable("CAMERA_BIG_ENDIAN") == "1";
-            IntPtr hCam = new IntPtr(Interlocked.Increment(ref lastHandle));
             lock (cameras)
+            {
+                // Cameras are never closed, so the count gives each one a new non-zero handle.
+                IntPtr hCam = new IntPtr(cameras.Count + 1);
                 cameras.Add(hCam, camera);
-            return hCam;
+                return hCam;
+            }
         }
 
         internal static Camera Find(IntPtr hCam)

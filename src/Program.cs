@@ -161,9 +161,9 @@ namespace CallbackStreaming
             // Allocate the holding memory for the data context
             IntPtr p1 = Marshal.AllocHGlobal(Marshal.SizeOf(contextData));
 
-            // The check runs before the try block, so p1 is not freed on this return path.
             if (0 >= api.NumCameras())
             {
+                Marshal.FreeHGlobal(p1);
                 Console.WriteLine("\n\nNo USB camera found.  Please connect a camera prior to use this sample application.");
                 return (-10);
             }
@@ -188,6 +188,10 @@ namespace CallbackStreaming
             catch (LucamException luerr)
             {
                 // Clean up and exit
+                if (callBackAdded != -1)
+                    api.RemoveStreamingCallback(contextData.hCam, callBackAdded);
+                if (contextData.hCam != IntPtr.Zero)
+                    api.CameraClose(contextData.hCam);
                 Marshal.FreeHGlobal(p1);
                 Console.WriteLine("\n\nError #{0}: {1}", (int)luerr.lucamError, luerr.Message);
                 return ((int)luerr.lucamError);
@@ -215,6 +219,7 @@ namespace CallbackStreaming
 
                 api.RemoveStreamingCallback(contextData.hCam, callBackAdded);
                 callBackAdded = -1;
+                api.CameraClose(contextData.hCam);
 
                 // Retrieve the context data
                 contextData = (myData)Marshal.PtrToStructure(p1, typeof(myData));

@@ -67,6 +67,7 @@ namespace Lumenera.USB
     {
         const int Width = 320, Height = 240;
         static readonly Dictionary<IntPtr, Camera> cameras = new();
+        static int lastHandle;
 
         public static int NumCameras()
         {
@@ -83,11 +84,19 @@ namespace Lumenera.USB
             camera.BigEndian = Environment.GetEnvironmentVariable("CAMERA_BIG_ENDIAN") == "1";
             lock (cameras)
             {
-                // Cameras are never closed, so the count gives each one a new non-zero handle.
-                IntPtr hCam = new IntPtr(cameras.Count + 1);
+                // Handles are never reused, so a closed camera's handle stays invalid.
+                IntPtr hCam = new IntPtr(++lastHandle);
                 cameras.Add(hCam, camera);
                 return hCam;
             }
+        }
+
+        // Stops the camera's streaming, if it runs, and makes its handle invalid.
+        public static void CameraClose(IntPtr hCam)
+        {
+            StreamVideoControl(hCam, dll.LucamStreamMode.Stop, 0);
+            lock (cameras)
+                cameras.Remove(hCam);
         }
 
         internal static Camera Find(IntPtr hCam)

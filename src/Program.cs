@@ -69,7 +69,7 @@ namespace CallbackStreaming
             // You may copy the data from the managed buffer memory...
             if (frameFormat.PixelFormat == dll.LucamPixelFormat.Mono8)
             {
-                byte[] m_dataArray = new byte[(int)n];
+                byte[] m_dataArray = new byte[n];
                 Marshal.Copy(data, m_dataArray, 0, n);
                 // ... do the processing here ...
                 // Then copy back the data into the managed buffer memory
@@ -132,7 +132,7 @@ namespace CallbackStreaming
                     m_dataArrayMono16[j] = unchecked((short)m_dataArrayMono16Converted[j]);
                 }
 
-                Marshal.Copy(m_dataArrayMono16, 0, data, (int)(n / 2));
+                Marshal.Copy(m_dataArrayMono16, 0, data, n / 2);
             }
             else
             {
@@ -182,7 +182,7 @@ namespace CallbackStreaming
                 // Start streaming with the current format settings and frame rate
                 dll.LucamFrameFormat frameFormat = api.GetFormat(contextData.hCam);
                 // Reapplies the current format and frame rate unchanged before streaming starts.
-                api.SetFormat(contextData.hCam, frameFormat, (double)api.GetFrameRate(contextData.hCam));
+                api.SetFormat(contextData.hCam, frameFormat, api.GetFrameRate(contextData.hCam));
                 api.StreamVideoControl(contextData.hCam, dll.LucamStreamMode.Start, 0);
             }
             catch (LucamException luerr)

@@ -47,7 +47,7 @@ namespace CallbackStreaming
         }
 
         /// <summary>
-        /// Called once per streamed frame, and not on the Main thread. context is the block p1
+        /// Called once per streamed frame, and not on the Main thread. context is the contextBlock
         /// registered in Main, data points to the frame, and n is its size in bytes.
         /// </summary>
         static void myCallback(IntPtr context, IntPtr data, int n)
@@ -69,28 +69,28 @@ namespace CallbackStreaming
             // You may copy the data from the managed buffer memory...
             if (frameFormat.PixelFormat == dll.LucamPixelFormat.Mono8)
             {
-                byte[] m_dataArray = new byte[n];
-                Marshal.Copy(data, m_dataArray, 0, n);
+                byte[] dataArray = new byte[n];
+                Marshal.Copy(data, dataArray, 0, n);
                 // ... do the processing here ...
                 // Then copy back the data into the managed buffer memory
-                Marshal.Copy(m_dataArray, 0, data, n);
+                Marshal.Copy(dataArray, 0, data, n);
             }
             else if (frameFormat.PixelFormat == dll.LucamPixelFormat.Mono16)
             {
                 // Allocate a new buffer to hold the raw data in format "short"
-                short[] m_dataArrayMono16 = new short[n / 2];
+                short[] dataArrayMono16 = new short[n / 2];
 
                 // Copies n / 2 samples. If n is odd, the last byte is neither read nor written
                 // back.
-                Marshal.Copy(data, m_dataArrayMono16, 0, m_dataArrayMono16.Length);
+                Marshal.Copy(data, dataArrayMono16, 0, dataArrayMono16.Length);
  
                 // Move the data to a buffer in format "UInt16" since it must be handled as an unsigned int
-                ushort[] m_dataArrayMono16Converted = new ushort[m_dataArrayMono16.Length];
-                for (int i = 0; i < m_dataArrayMono16.Length; i++)
+                ushort[] dataArrayMono16Converted = new ushort[dataArrayMono16.Length];
+                for (int i = 0; i < dataArrayMono16.Length; i++)
                 {
                     // The cast from short to UInt16 reinterprets the bits, so -1 becomes 65535.
                     // The callback keeps the project's default of unchecked arithmetic.
-                    m_dataArrayMono16Converted[i] = (UInt16)m_dataArrayMono16[i];
+                    dataArrayMono16Converted[i] = (UInt16)dataArrayMono16[i];
                 }
 
                 // Flip the bytes since we receive it either big- or little-endian, according
@@ -100,13 +100,13 @@ namespace CallbackStreaming
                 if (api.IsFormatLittleEndian(contextData.hCam) == false)
                 {
                     // Flip the bytes if the mem is not allocated using little-endian convention
-                    for (int j = 0; j < m_dataArrayMono16Converted.Length; j++)
+                    for (int j = 0; j < dataArrayMono16Converted.Length; j++)
                     {
                         // Swaps the two bytes of one 16-bit sample; for example 0x1234 becomes
                         // 0x3412. The high byte is saved in temp before the value is overwritten.
-                        temp = Convert.ToUInt16((m_dataArrayMono16Converted[j] >> 8) & 0xFF);
-                        m_dataArrayMono16Converted[j] = Convert.ToUInt16(((m_dataArrayMono16Converted[j] & 0xFF) << 8) & 0xFF00);
-                        m_dataArrayMono16Converted[j] = Convert.ToUInt16(m_dataArrayMono16Converted[j]
+                        temp = Convert.ToUInt16((dataArrayMono16Converted[j] >> 8) & 0xFF);
+                        dataArrayMono16Converted[j] = Convert.ToUInt16(((dataArrayMono16Converted[j] & 0xFF) << 8) & 0xFF00);
+                        dataArrayMono16Converted[j] = Convert.ToUInt16(dataArrayMono16Converted[j]
                             | temp);
                     }
                 }
@@ -115,24 +115,24 @@ namespace CallbackStreaming
                 if (api.IsFormatLittleEndian(contextData.hCam) == false)
                 {
                     // Flip the bytes if needed
-                    for (int j = 0; j < m_dataArrayMono16Converted.Length; j++)
+                    for (int j = 0; j < dataArrayMono16Converted.Length; j++)
                     {
-                        temp = Convert.ToUInt16((m_dataArrayMono16Converted[j] >> 8) & 0xFF);
-                        m_dataArrayMono16Converted[j] = Convert.ToUInt16(((m_dataArrayMono16Converted[j] & 0xFF) << 8) & 0xFF00);
-                        m_dataArrayMono16Converted[j] = Convert.ToUInt16(m_dataArrayMono16Converted[j]
+                        temp = Convert.ToUInt16((dataArrayMono16Converted[j] >> 8) & 0xFF);
+                        dataArrayMono16Converted[j] = Convert.ToUInt16(((dataArrayMono16Converted[j] & 0xFF) << 8) & 0xFF00);
+                        dataArrayMono16Converted[j] = Convert.ToUInt16(dataArrayMono16Converted[j]
                             | temp);
                     }
                 }
 
                 // Convert back to "short" so we can pass it to Marshal.Copy()
-                for (int j = 0; j < m_dataArrayMono16.Length; j++)
+                for (int j = 0; j < dataArrayMono16.Length; j++)
                 {
                     // unchecked keeps the bit pattern as it is, so 0xFFFF becomes -1 and does not
                     // throw.
-                    m_dataArrayMono16[j] = unchecked((short)m_dataArrayMono16Converted[j]);
+                    dataArrayMono16[j] = unchecked((short)dataArrayMono16Converted[j]);
                 }
 
-                Marshal.Copy(m_dataArrayMono16, 0, data, n / 2);
+                Marshal.Copy(dataArrayMono16, 0, data, n / 2);
             }
             else
             {
@@ -159,11 +159,11 @@ namespace CallbackStreaming
             contextData.callbackCounter = 0;
 
             // Allocate the holding memory for the data context
-            IntPtr p1 = Marshal.AllocHGlobal(Marshal.SizeOf(contextData));
+            IntPtr contextBlock = Marshal.AllocHGlobal(Marshal.SizeOf(contextData));
 
             if (0 >= api.NumCameras())
             {
-                Marshal.FreeHGlobal(p1);
+                Marshal.FreeHGlobal(contextBlock);
                 Console.WriteLine("\n\nNo USB camera found.  Please connect a camera prior to use this sample application.");
                 return (-10);
             }
@@ -174,10 +174,10 @@ namespace CallbackStreaming
                 contextData.hCam = api.CameraOpen(1);
 
                 // Put the data context into the holding memory pointer
-                Marshal.StructureToPtr(contextData, p1, true);
+                Marshal.StructureToPtr(contextData, contextBlock, true);
 
                 // Register the callback and pass it our data context
-                callBackAdded = dll.LucamAddStreamingCallback(contextData.hCam, theStreamingCallback, p1);
+                callBackAdded = dll.LucamAddStreamingCallback(contextData.hCam, theStreamingCallback, contextBlock);
 
                 // Start streaming with the current format settings and frame rate
                 dll.LucamFrameFormat frameFormat = api.GetFormat(contextData.hCam);
@@ -192,7 +192,7 @@ namespace CallbackStreaming
                     api.RemoveStreamingCallback(contextData.hCam, callBackAdded);
                 if (contextData.hCam != IntPtr.Zero)
                     api.CameraClose(contextData.hCam);
-                Marshal.FreeHGlobal(p1);
+                Marshal.FreeHGlobal(contextBlock);
                 Console.WriteLine("\n\nError #{0}: {1}", (int)luerr.lucamError, luerr.Message);
                 return ((int)luerr.lucamError);
             }
@@ -205,7 +205,7 @@ namespace CallbackStreaming
             {
                 // Rereads the block on each pass so the count updated by the callback thread is
                 // shown.
-                RetrievedContextData = (myData)Marshal.PtrToStructure(p1, typeof(myData));
+                RetrievedContextData = (myData)Marshal.PtrToStructure(contextBlock, typeof(myData));
                 Console.WriteLine("Press ESC key to quit.  Currently {0} frames received.", RetrievedContextData.callbackCounter);
                 Thread.Sleep(200);
             }
@@ -213,8 +213,8 @@ namespace CallbackStreaming
             // Cleanup & exit ...
             try
             {
-                // Stops streaming before removing the callback and freeing p1, so no frame can
-                // still arrive and write to memory that has been freed.
+                // Stops streaming before removing the callback and freeing contextBlock, so no frame
+                // can still arrive and write to memory that has been freed.
                 api.StreamVideoControl(contextData.hCam, dll.LucamStreamMode.Stop, 0);
 
                 api.RemoveStreamingCallback(contextData.hCam, callBackAdded);
@@ -222,9 +222,9 @@ namespace CallbackStreaming
                 api.CameraClose(contextData.hCam);
 
                 // Retrieve the context data
-                contextData = (myData)Marshal.PtrToStructure(p1, typeof(myData));
+                contextData = (myData)Marshal.PtrToStructure(contextBlock, typeof(myData));
 
-                Marshal.FreeHGlobal(p1);
+                Marshal.FreeHGlobal(contextBlock);
 
             }
             catch (LucamException luerr)

@@ -18,10 +18,10 @@
 //   This includes a user-defined data context which was provided when registering
 //   the callback.
 //   Here, we use a struct as the data context and keep track of its size
-//   in byte, through the use of a call to Marsal.SizeOf().
+//   in byte, through the use of a call to Marshal.SizeOf().
 //   The data context is converted between primitive heap memory
 //   and usable C# structures by the use of calls to
-//   Marsal.PtrToStructure() and Marsal.StructureToPtr().
+//   Marshal.PtrToStructure() and Marshal.StructureToPtr().
 //   In this sample application, our callback function increments the
 //   object's callbackCounter field when it is called.  This mechanism
 //   can be used by other parts of the application to signal that a new
